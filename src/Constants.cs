@@ -300,6 +300,11 @@ namespace JalroLor
         public string ToplamTutari;
     }
 
+    public struct ST_BilgiFisleri
+    {
+        public ST_BilgiFisi stBilgiFisi;
+    }
+
     public struct ST_CONDITIONAL_IF
     {
         public EConditionIds id;

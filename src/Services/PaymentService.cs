@@ -1,6 +1,4 @@
-using JalroLor.Api;
 using JalroLor.Helpers;
-using JalroLor.Icmp;
 using JalroLor.Logging;
 using JalroLor.Models;
 using JalroLor.Properties;
@@ -622,7 +620,7 @@ namespace JalroLor.Services
             _context.PendingBatchCommands.Clear();
 
 
-            if (root.account_info.type == AccountPaymentType.CariHesapIslemi)
+            if (root.account_info.type == AccountPaymentType.Cari)
             {
                 _logger.Info("Cari Hesap işlemi yapılıyor...");
                 ExecuteCariHesap(root);

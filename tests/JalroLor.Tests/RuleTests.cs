@@ -1,0 +1,191 @@
+using JalroLor.Helpers;
+using JalroLor.Services;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using Xunit;
+
+namespace JalroLor.Tests
+{
+    /// <summary>
+    /// The rules the jobs rest on: payment state, discount and rounding, the meal-voucher VAT rule,
+    /// the command framing and the retry of a ticket that could not be closed.
+    /// </summary>
+    [Collection("Program")]
+    public class RuleTests
+    {
+        private static readonly string CheckOpenTender = Requests.Command("CheckOpenTender");
+        private readonly ProgramFixture _program;
+
+        public RuleTests(ProgramFixture program)
+        {
+            _program = program;
+        }
+
+        private string Ok => "999*" + _program.DeviceId;
+
+        private static string Send(string json)
+        {
+            return ProgramFixture.Send(json);
+        }
+
+        [Fact]
+        public void PaymentStatus_CountsPartialPaymentsAndRollsBackOnce()
+        {
+            var status = new PaymentStatus(35, 30, 10, 5, "1", null);
+            Assert.True(status.IsFirsPayment);
+            Assert.True(status.IsDiscount);
+            Assert.False(status.IsLastPayment);
+
+            status.UpdatePaidAmount(15);
+            status.RollbackFailedPayment();
+            status.RollbackFailedPayment();
+            Assert.Equal(10m, status.TotalAmountPaid);
+
+            status.UpdatePaidAmount(20);
+            Assert.True(status.IsLastPayment);
+
+            var recovered = new PaymentStatus(30, 30, 0, 0, "1", new ST_TICKET { TotalReceiptPayment = 1250 });
+            Assert.Equal(12.5m, recovered.TotalAmountPaid);
+            Assert.False(recovered.IsFirsPayment);
+            Assert.False(recovered.IsDiscount);
+        }
+
+        [Fact]
+        public void NegativeCalculationsAreFoldedIntoTheDiscount()
+        {
+            object[] orders = { Requests.Item("Cay", 30, 30), Requests.Item("Su", 5, 30) };
+            var calculation = new[] { new { calculation_name = "Indirim", calculation_amount = -5m } };
+
+            Assert.Equal(Ok, Send(Requests.Ticket("calc-1", 10, orders, 1, "Nakit", calculation)));
+            Assert.StartsWith("999*OPEN_TENDER*30*10*", Send(CheckOpenTender));
+            Assert.Equal(Ok, Send(Requests.Ticket("calc-1", 20, orders)));
+        }
+
+        /// <summary>
+        /// A gap of at most 0.06 between the items and the POS total is closed on the device, by a
+        /// discount or a rounding line; a larger one is left as it is.
+        /// </summary>
+        [Fact]
+        public void RoundingLineOnlyWithinSixKurus()
+        {
+            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-1", 10.03m, 10m));
+            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-2", 9.97m, 10m));
+            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-3", 10m, 11m));
+        }
+
+        /// <summary>
+        /// Pays 4 first, reads the open ticket, then pays the rest.
+        /// </summary>
+        private string PayInTwo(string uid, decimal itemPrice, decimal total)
+        {
+            object[] orders = { Requests.Item("Kebap", itemPrice, total) };
+            Assert.Equal(Ok, Send(Requests.Ticket(uid, 4, orders)));
+            string openTender = Send(CheckOpenTender);
+            Assert.Equal(Ok, Send(Requests.Ticket(uid, total - 4, orders)));
+            return openTender;
+        }
+
+        [Fact]
+        public void UnknownDepartmentAndVatTextAreRefused()
+        {
+            try
+            {
+                Assert.Equal("666*KDV Tanimsiz Urun Mevcut!*" + _program.DeviceId, Send(Requests.Ticket("kdv-1", 10, new[] { Requests.Item("Cay", 10, 10, "KDV %10") })));
+                Cleanup();
+                Assert.StartsWith("666*Cihaz Hatasi: ", Send(Requests.Ticket("kdv-2", 10, new[] { Requests.Item("Cay", 10, 10, "40-KDV %10") })));
+            }
+            finally
+            {
+                Cleanup();
+            }
+        }
+
+        /// <summary>
+        /// A refused ticket keeps its payment state in the session; the POS's next step is a
+        /// cancel of the empty transaction.
+        /// </summary>
+        private static void Cleanup()
+        {
+            SessionContext.Instance.ResetTransactionState();
+            Assert.Equal("999*Islem Iptal Edildi", Send(Requests.Command("Cancel")));
+        }
+
+        [Fact]
+        public void ValidateLaunchTicketRules_Branches()
+        {
+            SessionContext context = SessionContext.Instance;
+            var paymentService = new PaymentService(new SybenoDeviceService());
+            Root root = JsonConvert.DeserializeObject<Root>(Requests.Ticket("rule-1", 10, new[] { Requests.Item("Cay", 10, 10, "1-KDV %abc") }, 3));
+            try
+            {
+                Assert.Null(paymentService.ValidateLaunchTicketRules(root));
+
+                context.LaunchTicketAllowedKDVRate = 10;
+                Assert.StartsWith("Urun KDV orani okunamadi! Urun: Cay", paymentService.ValidateLaunchTicketRules(root));
+
+                root.orders[0].item_tax = "1-KDV %10";
+                Assert.Null(paymentService.ValidateLaunchTicketRules(root));
+
+                root.calculation = new List<Calculation> { new Calculation { calculation_name = context.ServiceFeeName, calculation_amount = 2 } };
+                context.ServiceFeeKDVRate = "3-KDV %20";
+                Assert.EndsWith("Hatali urun: " + context.ServiceFeeName, paymentService.ValidateLaunchTicketRules(root));
+
+                root.payment.payment_type = 1;
+                Assert.Null(paymentService.ValidateLaunchTicketRules(root));
+            }
+            finally
+            {
+                context.LaunchTicketAllowedKDVRate = 0;
+                context.ServiceFeeKDVRate = "1-KDV %10";
+            }
+        }
+
+        [Fact]
+        public void CommandBatch_FramesEachCommandAndJoinsThemInOneRecord()
+        {
+            List<byte[]> pending = SessionContext.Instance.PendingBatchCommands;
+            pending.Clear();
+
+            PrepareFunctions.AddIntoCommandBatch("a", 0xFF8A89, new byte[] { 1, 2, 3 }, 3);
+            PrepareFunctions.AddIntoCommandBatch("b", 0xFF8A89, new byte[] { 4 }, 1);
+            Assert.Equal(9, pending[0].Length);
+            Assert.Equal(new byte[] { 0xFF, 0x8A, 0x89, 0, 1, 2, 3 }, new[] { pending[0][0], pending[0][1], pending[0][2], pending[0][3], pending[0][6], pending[0][7], pending[0][8] });
+
+            byte[] sendBuffer = new byte[64];
+            int length = PrepareFunctions.GetBatchCommand(sendBuffer);
+
+            uint tag = 0;
+            ushort valueLength = 0;
+            ushort offset = GMPSmartDLL.gmpReadTLVtag(ref tag, sendBuffer, 0);
+            offset += GMPSmartDLL.gmpReadTLVlen_HL(ref valueLength, sendBuffer, offset);
+            Assert.Equal(0xFF8A89u, tag);
+            Assert.Equal(4, valueLength);
+            Assert.Equal(offset + 4, length);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, new[] { sendBuffer[offset], sendBuffer[offset + 1], sendBuffer[offset + 2], sendBuffer[offset + 3] });
+            Assert.Empty(pending);
+            Assert.Equal(0, PrepareFunctions.GetBatchCommand(sendBuffer));
+        }
+
+        /// <summary>
+        /// A ticket paid in full by the POS but short on the device cannot be closed; each next
+        /// request tries to close it first, and succeeds once the cashier pays the rest.
+        /// </summary>
+        [Fact]
+        public void PendingFinalization_IsClosedFirstOnTheNextRequest()
+        {
+            string request = Requests.Ticket("pend-1", 10, new[] { Requests.Item("Cay", 20, 10) });
+            Assert.Equal("666*Adisyon yazarkasa ustunde kapatilamadi!", Send(request));
+            Assert.Equal("pend-1", SessionContext.Instance.PendingFinalizationTicketUid);
+
+            Assert.StartsWith("666*Cihaz mesgul veya onceki adisyon kapatilamiyor!", Send(request));
+
+            var payment = new ST_PAYMENT_REQUEST { typeOfPayment = (uint)PaymentTypes.Cash, payAmount = 1000, payAmountCurrencyCode = 949 };
+            var ticket = new ST_TICKET();
+            Assert.Equal(0u, Json_GMPSmartDLL.FP3_Payment(SmartDllClient.Instance.CurrentInterface.Index, SmartDllClient.Instance.CurrentInterface.ActiveTransactionHandle.Index, ref payment, ref ticket, 1000));
+
+            Assert.Equal(Ok, Send(request));
+            Assert.Null(SessionContext.Instance.PendingFinalizationTicketUid);
+            Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
+        }
+    }
+}
