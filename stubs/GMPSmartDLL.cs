@@ -182,7 +182,7 @@ namespace JalroLor
                     return OkcStandIn.NoTicket;
                 }
                 voided = open.ToTicket();
-                state.End("Void", null);
+                state.Ticket = null;
                 return OkcStandIn.Ok;
             });
             if (voided != null)
@@ -303,14 +303,6 @@ namespace JalroLor
             {
                 return OkcStandIn.PairingRequired;
             }
-            var details = new Dictionary<string, string>
-            {
-                { "source", source },
-                { "taxId", customerTaxId },
-                { "tckn", customerTckn },
-                { "documentNo", documentNo },
-                { "date", date }
-            };
             ST_TICKET snapshot = null;
             uint code = OkcDevice.Change(state =>
             {
@@ -319,7 +311,7 @@ namespace JalroLor
                 {
                     return OkcStandIn.NoTicket;
                 }
-                uint result = OkcDevice.CariHesap(state, open, amount, details);
+                uint result = OkcDevice.CariHesap(state, open, amount);
                 snapshot = open.ToTicket();
                 return result;
             });

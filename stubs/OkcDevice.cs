@@ -17,8 +17,6 @@ namespace JalroLor
         /// </summary>
         internal static readonly object Sync = new object();
 
-        internal const int MaxDocuments = 50;
-
         // The tags of the stand-in's batch records, one per prepare_ function.
         internal const uint TagItemSale = 0xDF7001;
         internal const uint TagMinus = 0xDF7002;
@@ -97,7 +95,7 @@ namespace JalroLor
             {
                 return OkcStandIn.PaymentNotComplete;
             }
-            state.End(null, null);
+            state.Ticket = null;
             return OkcStandIn.Ok;
         }
 
@@ -113,16 +111,11 @@ namespace JalroLor
             }
             ticket.Header = TTicketType.TAvans;
             ticket.DocumentAmount = args.Amount;
-            state.End(null, new Dictionary<string, string>
-            {
-                { "customerName", args.CustomerName },
-                { "taxId", args.TaxId },
-                { "tckn", args.Tckn }
-            });
+            state.Ticket = null;
             return OkcStandIn.Ok;
         }
 
-        internal static uint CariHesap(OkcDeviceState state, OkcTicket ticket, uint amount, Dictionary<string, string> details)
+        internal static uint CariHesap(OkcDeviceState state, OkcTicket ticket, uint amount)
         {
             if (ticket.Items.Count > 0)
             {
@@ -134,7 +127,7 @@ namespace JalroLor
             }
             ticket.Header = TTicketType.TCariHesap;
             ticket.DocumentAmount = amount;
-            state.End(null, details);
+            state.Ticket = null;
             return OkcStandIn.Ok;
         }
 
@@ -330,7 +323,6 @@ namespace JalroLor
     internal class OkcDeviceState
     {
         public ulong LastHandle;
-        public int LastDocumentNo;
         public ulong OptionFlags;
         /// <summary>
         /// Settings written with FP3_SetTlvData: tag (hex) to value (hex).
@@ -340,40 +332,12 @@ namespace JalroLor
         /// The open transaction, null when there is none.
         /// </summary>
         public OkcTicket Ticket;
-        /// <summary>
-        /// The last documents the device finished (closed, voided, advances, collections).
-        /// </summary>
-        public List<OkcDocument> Documents = new List<OkcDocument>();
 
         internal OkcTicket Open(byte[] uniqueId)
         {
             LastHandle++;
             Ticket = new OkcTicket { UniqueId = OkcDevice.ToHex(uniqueId), Handle = LastHandle };
             return Ticket;
-        }
-
-        /// <summary>
-        /// Ends the open transaction and keeps it as a document. kind null takes it from the header.
-        /// </summary>
-        internal void End(string kind, Dictionary<string, string> details)
-        {
-            OkcTicket ticket = Ticket;
-            LastDocumentNo++;
-            Documents.Add(new OkcDocument
-            {
-                No = LastDocumentNo,
-                Kind = kind ?? (ticket.Header ?? TTicketType.TSale).ToString(),
-                Time = DateTime.Now,
-                Total = ticket.Total + ticket.DocumentAmount,
-                Paid = ticket.PaidTotal + ticket.DocumentAmount,
-                Details = details,
-                Ticket = ticket
-            });
-            while (Documents.Count > OkcDevice.MaxDocuments)
-            {
-                Documents.RemoveAt(0);
-            }
-            Ticket = null;
         }
     }
 
@@ -446,25 +410,13 @@ namespace JalroLor
         }
 
         /// <summary>
-        /// itemIndex 0xFFFF is a discount on the whole ticket, any other on that item line.
+        /// A discount on the ticket total (the program sends itemIndex 0xFFFF, the whole ticket).
         /// </summary>
         internal uint AddDiscount(uint amount, ushort itemIndex)
         {
             if (amount == 0 || amount > Total)
             {
                 return OkcStandIn.InvalidAmount;
-            }
-            if (itemIndex != 0xFFFF)
-            {
-                if (itemIndex >= Items.Count)
-                {
-                    return OkcStandIn.InvalidCommand;
-                }
-                long onLine = Discounts.Where(d => d.ItemIndex == itemIndex).Sum(d => (long)d.Amount);
-                if (amount > LineAmount(Items[itemIndex]) - onLine)
-                {
-                    return OkcStandIn.InvalidAmount;
-                }
             }
             Discounts.Add(new OkcDiscount { ItemIndex = itemIndex, Amount = amount });
             return OkcStandIn.Ok;
@@ -583,17 +535,6 @@ namespace JalroLor
                 stBankPayment = new ST_BANK_PAYMENT { bankBkmId = Request.bankBkmId }
             };
         }
-    }
-
-    internal class OkcDocument
-    {
-        public int No;
-        public string Kind;
-        public DateTime Time;
-        public uint Total;
-        public uint Paid;
-        public Dictionary<string, string> Details;
-        public OkcTicket Ticket;
     }
 
     internal class OkcBatchResult

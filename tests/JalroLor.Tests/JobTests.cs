@@ -146,19 +146,26 @@ namespace JalroLor.Tests
         [Fact]
         public void Invoice_SaleWithACustomerTaxId()
         {
-            string invoice = JsonConvert.SerializeObject(new
+            Assert.Equal(Ok, Send(Invoice(5)));
+            ST_TICKET ticket = SmartDllClient.Instance.ReloadTransaction(5);
+            Assert.Equal(TTicketType.TInvoice, ticket.TicketType);
+            Assert.Equal("1234567890", ticket.CustomerTaxId);
+            Assert.Equal(Ok, Send(Invoice(15)));
+            Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
+        }
+
+        private static string Invoice(decimal pay)
+        {
+            return JsonConvert.SerializeObject(new
             {
                 type = "Sale",
                 ticket_uid = "inv-1",
                 ticket_no = "123",
                 is_invoice = true,
                 orders = new[] { Requests.Item("Cay", 20, 20) },
-                payment = Requests.Payment(20),
+                payment = Requests.Payment(pay),
                 customer = Requests.Customer("1234567890")
             });
-
-            Assert.Equal(Ok, Send(invoice));
-            Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
         }
 
         [Fact]
