@@ -52,19 +52,8 @@ namespace JalroLor
         /// </summary>
         public static uint FP3_Close(uint interfaceIndex, ulong trxHandle, int timeout)
         {
-            if (!SmartDllClient.Instance.IsPaired(interfaceIndex))
-            {
-                return OkcStandIn.PairingRequired;
-            }
-            return OkcDevice.Change(state =>
-            {
-                OkcTicket ticket = OkcDevice.Find(state, trxHandle);
-                if (ticket == null)
-                {
-                    return OkcStandIn.NoTicket;
-                }
-                return OkcDevice.Close(state, ticket);
-            });
+            ST_TICKET ticket = null;
+            return OkcDevice.OnTicket(interfaceIndex, trxHandle, ref ticket, OkcDevice.Close);
         }
 
         /// <summary>
@@ -169,27 +158,11 @@ namespace JalroLor
         /// </summary>
         public static uint FP3_VoidAll(uint interfaceIndex, ulong trxHandle, ref ST_TICKET ticket, int timeout)
         {
-            if (!SmartDllClient.Instance.IsPaired(interfaceIndex))
+            return OkcDevice.OnTicket(interfaceIndex, trxHandle, ref ticket, (state, open) =>
             {
-                return OkcStandIn.PairingRequired;
-            }
-            ST_TICKET voided = null;
-            uint code = OkcDevice.Change(state =>
-            {
-                OkcTicket open = OkcDevice.Find(state, trxHandle);
-                if (open == null)
-                {
-                    return OkcStandIn.NoTicket;
-                }
-                voided = open.ToTicket();
                 state.Ticket = null;
                 return OkcStandIn.Ok;
             });
-            if (voided != null)
-            {
-                ticket = voided;
-            }
-            return code;
         }
 
         /// <summary>
@@ -197,27 +170,7 @@ namespace JalroLor
         /// </summary>
         public static uint FP3_VoidPayment(uint interfaceIndex, ulong trxHandle, ushort paymentIndex, ref ST_TICKET ticket, int timeout)
         {
-            if (!SmartDllClient.Instance.IsPaired(interfaceIndex))
-            {
-                return OkcStandIn.PairingRequired;
-            }
-            ST_TICKET snapshot = null;
-            uint code = OkcDevice.Change(state =>
-            {
-                OkcTicket open = OkcDevice.Find(state, trxHandle);
-                if (open == null)
-                {
-                    return OkcStandIn.NoTicket;
-                }
-                uint result = open.VoidPayment(paymentIndex);
-                snapshot = open.ToTicket();
-                return result;
-            });
-            if (snapshot != null)
-            {
-                ticket = snapshot;
-            }
-            return code;
+            return OkcDevice.OnTicket(interfaceIndex, trxHandle, ref ticket, (state, open) => open.VoidPayment(paymentIndex));
         }
 
         /// <summary>
@@ -251,25 +204,8 @@ namespace JalroLor
         /// </summary>
         public static uint FP3_Payment(uint interfaceIndex, ulong trxHandle, ref ST_PAYMENT_REQUEST request, ref ST_TICKET ticket, int timeout)
         {
-            if (!SmartDllClient.Instance.IsPaired(interfaceIndex))
-            {
-                return OkcStandIn.PairingRequired;
-            }
             ST_PAYMENT_REQUEST payment = request;
-            ST_TICKET snapshot = null;
-            uint code = OkcDevice.Change(state =>
-            {
-                OkcTicket open = OkcDevice.Find(state, trxHandle);
-                if (open == null)
-                {
-                    return OkcStandIn.NoTicket;
-                }
-                uint result = open.AddPayment(payment);
-                snapshot = open.ToTicket();
-                return result;
-            });
-            ticket = snapshot ?? new ST_TICKET { LastPaymentErrorMsg = OkcStandIn.NameOf(code) };
-            return code;
+            return OkcDevice.OnTicket(interfaceIndex, trxHandle, ref ticket, (state, open) => open.AddPayment(payment));
         }
 
         /// <summary>
@@ -299,27 +235,7 @@ namespace JalroLor
         /// </summary>
         public static uint Json_FP3_CariHesap(uint interfaceIndex, ulong trxHandle, uint amount, ref ST_TICKET ticket, string source, string customerTaxId, string customerTckn, string documentNo, string date, int timeout)
         {
-            if (!SmartDllClient.Instance.IsPaired(interfaceIndex))
-            {
-                return OkcStandIn.PairingRequired;
-            }
-            ST_TICKET snapshot = null;
-            uint code = OkcDevice.Change(state =>
-            {
-                OkcTicket open = OkcDevice.Find(state, trxHandle);
-                if (open == null)
-                {
-                    return OkcStandIn.NoTicket;
-                }
-                uint result = OkcDevice.CariHesap(state, open, amount);
-                snapshot = open.ToTicket();
-                return result;
-            });
-            if (snapshot != null)
-            {
-                ticket = snapshot;
-            }
-            return code;
+            return OkcDevice.OnTicket(interfaceIndex, trxHandle, ref ticket, (state, open) => OkcDevice.CariHesap(state, open, amount));
         }
 
         public static int prepare_Payment(byte[] buffer, int bufferLen, ref ST_PAYMENT_REQUEST request)

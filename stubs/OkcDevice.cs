@@ -77,6 +77,35 @@ namespace JalroLor
         }
 
         /// <summary>
+        /// Runs an operation on the open ticket named by the handle (2358 when there is none) and
+        /// hands back a copy of the ticket as the operation left it.
+        /// </summary>
+        internal static uint OnTicket(uint interfaceIndex, ulong trxHandle, ref ST_TICKET ticket, Func<OkcDeviceState, OkcTicket, uint> operation)
+        {
+            if (!SmartDllClient.Instance.IsPaired(interfaceIndex))
+            {
+                return OkcStandIn.PairingRequired;
+            }
+            ST_TICKET snapshot = null;
+            uint code = Change(state =>
+            {
+                OkcTicket open = Find(state, trxHandle);
+                if (open == null)
+                {
+                    return OkcStandIn.NoTicket;
+                }
+                uint result = operation(state, open);
+                snapshot = open.ToTicket();
+                return result;
+            });
+            if (snapshot != null)
+            {
+                ticket = snapshot;
+            }
+            return code;
+        }
+
+        /// <summary>
         /// The open ticket named by a handle: 0 names whichever is open, any other handle must be
         /// the open one's.
         /// </summary>
@@ -226,8 +255,7 @@ namespace JalroLor
                     case TagClose:
                         return Close(state, ticket);
                     case TagSetInvoice:
-                        ticket.SetInvoice(Decode<ST_INVIOCE_INFO>(value));
-                        return OkcStandIn.Ok;
+                        return ticket.SetInvoice(Decode<ST_INVIOCE_INFO>(value));
                     default:
                         return OkcStandIn.InvalidCommand;
                 }
@@ -454,12 +482,13 @@ namespace JalroLor
             return OkcStandIn.Ok;
         }
 
-        internal void SetInvoice(ST_INVIOCE_INFO info)
+        internal uint SetInvoice(ST_INVIOCE_INFO info)
         {
             InvoiceNo = OkcDevice.FromBcd(info.no);
             InvoiceTckn = OkcDevice.FromBcd(info.tck_no);
             InvoiceVkn = OkcDevice.FromBcd(info.vk_no);
             InvoiceDate = OkcDevice.ToHex(info.date);
+            return OkcStandIn.Ok;
         }
 
         private static string PaymentName(ST_PAYMENT_REQUEST request)

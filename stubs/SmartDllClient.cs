@@ -316,29 +316,8 @@ namespace JalroLor
         /// </summary>
         public uint SetInvoice(ref ST_INVIOCE_INFO info, ref ST_TICKET ticket)
         {
-            if (CurrentInterface == null)
-            {
-                return OkcStandIn.PairingRequired;
-            }
-            ulong handle = ActiveHandle();
             ST_INVIOCE_INFO invoice = info;
-            ST_TICKET snapshot = null;
-            uint code = OkcDevice.Change(state =>
-            {
-                OkcTicket open = OkcDevice.Find(state, handle);
-                if (open == null)
-                {
-                    return OkcStandIn.NoTicket;
-                }
-                open.SetInvoice(invoice);
-                snapshot = open.ToTicket();
-                return OkcStandIn.Ok;
-            });
-            if (snapshot != null)
-            {
-                ticket = snapshot;
-            }
-            return code;
+            return OkcDevice.OnTicket(CurrentIndex(), ActiveHandle(), ref ticket, (state, open) => open.SetInvoice(invoice));
         }
 
         public int PrepareItemSale(byte[] buffer, int bufferLen, ref ST_ITEM item)
@@ -353,20 +332,14 @@ namespace JalroLor
 
         private uint SetHeader(TTicketType type)
         {
-            if (CurrentInterface == null)
-            {
-                return OkcStandIn.PairingRequired;
-            }
-            ulong handle = ActiveHandle();
-            return OkcDevice.Change(state =>
-            {
-                OkcTicket open = OkcDevice.Find(state, handle);
-                if (open == null)
-                {
-                    return OkcStandIn.NoTicket;
-                }
-                return open.SetHeader(type);
-            });
+            ST_TICKET ticket = null;
+            return OkcDevice.OnTicket(CurrentIndex(), ActiveHandle(), ref ticket, (state, open) => open.SetHeader(type));
+        }
+
+        private uint CurrentIndex()
+        {
+            GmpInterface current = CurrentInterface;
+            return current == null ? 0 : current.Index;
         }
 
         private static void AddHandle(GmpInterface current, ulong handle)

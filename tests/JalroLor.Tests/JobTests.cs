@@ -10,6 +10,8 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static JalroLor.Tests.ProgramFixture;
+using static JalroLor.Tests.Requests;
 
 namespace JalroLor.Tests
 {
@@ -20,19 +22,11 @@ namespace JalroLor.Tests
     [Collection("Program")]
     public class JobTests
     {
-        private static readonly string CheckOpenTender = Requests.Command("CheckOpenTender");
         private readonly ProgramFixture _program;
 
         public JobTests(ProgramFixture program)
         {
             _program = program;
-        }
-
-        private string Ok => "999*" + _program.DeviceId;
-
-        private static string Send(string json)
-        {
-            return ProgramFixture.Send(json);
         }
 
         internal static JArray OpenTenderPayments()
@@ -80,7 +74,7 @@ namespace JalroLor.Tests
             var paymentService = new PaymentService(new SybenoDeviceService());
             Assert.Equal("HAZIR", paymentService.TryRecoverSession(message => false).UserMessage);
 
-            Assert.Equal(Ok, Send(Requests.Sale("rec-1", 40, 15)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("rec-1", 40, 15)));
             RecoveryResult result = paymentService.TryRecoverSession(message => false);
 
             Assert.True(result.IsRecovered);
@@ -89,14 +83,14 @@ namespace JalroLor.Tests
             Assert.Equal(40m, status.TicketAmount);
             Assert.Equal(15m, status.TotalAmountPaid);
             Assert.False(status.IsFirsPayment);
-            Assert.Equal(Ok, Send(Requests.Sale("rec-1", 40, 25)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("rec-1", 40, 25)));
             Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
         }
 
         [Fact]
         public void Recovery_ConfirmingTheCancelVoidsTheOpenTicket()
         {
-            Assert.Equal(Ok, Send(Requests.Sale("rec-2", 40, 15)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("rec-2", 40, 15)));
 
             RecoveryResult result = new PaymentService(new SybenoDeviceService()).TryRecoverSession(message => true);
 
@@ -108,29 +102,29 @@ namespace JalroLor.Tests
         [Fact]
         public void Socket_AnswersFlatAndEnvelopeRequests()
         {
-            Assert.Equal(Ok, Send(Requests.Sale("flat-1", 20, 20)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("flat-1", 20, 20)));
             string envelope = JsonConvert.SerializeObject(new { type = "Sale", payload = JObject.Parse(Requests.Sale("env-1", 20, 20)) });
-            Assert.Equal(Ok, Send(envelope));
+            Assert.Equal(_program.Ok, Send(envelope));
             Assert.Equal("666*Gecersiz JSON formatı!", Send("{ bu json degil"));
         }
 
         [Fact]
         public void Sale_TwoItemsPaidInCash()
         {
-            Assert.Equal(Ok, Send(Requests.Sale("sale-1", 25, 25)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("sale-1", 25, 25)));
             Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
         }
 
         [Fact]
         public void Sale_PartialPaymentsCloseTheTicketAfterTheLast()
         {
-            Assert.Equal(Ok, Send(Requests.Sale("part-1", 30, 10)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("part-1", 30, 10)));
             Assert.StartsWith("999*OPEN_TENDER*30*10*", Send(CheckOpenTender));
             JToken payment = OpenTenderPayments().Single();
             Assert.Equal(1, (int)payment["payment_type"]);
             Assert.Equal(10m, (decimal)payment["amount"]);
 
-            Assert.Equal(Ok, Send(Requests.Sale("part-1", 30, 20, 2)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("part-1", 30, 20, 2)));
             Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
         }
 
@@ -146,11 +140,11 @@ namespace JalroLor.Tests
         [Fact]
         public void Invoice_SaleWithACustomerTaxId()
         {
-            Assert.Equal(Ok, Send(Invoice(5)));
+            Assert.Equal(_program.Ok, Send(Invoice(5)));
             ST_TICKET ticket = SmartDllClient.Instance.ReloadTransaction(5);
             Assert.Equal(TTicketType.TInvoice, ticket.TicketType);
             Assert.Equal("1234567890", ticket.CustomerTaxId);
-            Assert.Equal(Ok, Send(Invoice(15)));
+            Assert.Equal(_program.Ok, Send(Invoice(15)));
             Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
         }
 
@@ -180,9 +174,9 @@ namespace JalroLor.Tests
                 Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
 
                 object[] orders = { Requests.Item("Corba", 10, 30), Requests.Item("Pilav", 20, 30) };
-                Assert.Equal(Ok, Send(Requests.Ticket("meal-2", 10, orders, 3, "Sodexo Kart")));
+                Assert.Equal(_program.Ok, Send(Requests.Ticket("meal-2", 10, orders, 3, "Sodexo Kart")));
                 Assert.Equal("Sodexo", (string)OpenTenderPayments().Single()["payment_name"]);
-                Assert.Equal(Ok, Send(Requests.Ticket("meal-2", 20, orders)));
+                Assert.Equal(_program.Ok, Send(Requests.Ticket("meal-2", 20, orders)));
             }
             finally
             {
@@ -215,9 +209,9 @@ namespace JalroLor.Tests
         public void Cancel_OnlyBeforeAPayment()
         {
             Assert.Equal("999*Islem Iptal Edildi", Send(Requests.Command("Cancel")));
-            Assert.Equal(Ok, Send(Requests.Sale("cancel-1", 20, 5)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("cancel-1", 20, 5)));
             Assert.Equal("666*Odeme yapilmis! Adisyon iptal edilemez.", Send(Requests.Command("Cancel")));
-            Assert.Equal(Ok, Send(Requests.Sale("cancel-1", 20, 15)));
+            Assert.Equal(_program.Ok, Send(Requests.Sale("cancel-1", 20, 15)));
         }
 
         [Fact]

@@ -56,6 +56,11 @@ namespace JalroLor.Tests
         public string DeviceId => SessionContext.Instance.DeviceId;
 
         /// <summary>
+        /// The answer to a sale that went through.
+        /// </summary>
+        public string Ok => "999*" + DeviceId;
+
+        /// <summary>
         /// Sends one request the way the POS does and reads the answer until the socket closes.
         /// The dispatcher resets the session just after answering, so the next step waits a moment.
         /// </summary>

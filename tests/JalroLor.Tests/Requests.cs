@@ -7,6 +7,8 @@ namespace JalroLor.Tests
     /// </summary>
     internal static class Requests
     {
+        public static readonly string CheckOpenTender = Command("CheckOpenTender");
+
         public static object Item(string name, decimal price, decimal total, string tax = "1-KDV %10")
         {
             return new { item_name = name, item_price = price, item_quantity = 1, item_tax = tax, total_amount = total };

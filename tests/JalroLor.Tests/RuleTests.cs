@@ -3,6 +3,8 @@ using JalroLor.Services;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using Xunit;
+using static JalroLor.Tests.ProgramFixture;
+using static JalroLor.Tests.Requests;
 
 namespace JalroLor.Tests
 {
@@ -13,19 +15,11 @@ namespace JalroLor.Tests
     [Collection("Program")]
     public class RuleTests
     {
-        private static readonly string CheckOpenTender = Requests.Command("CheckOpenTender");
         private readonly ProgramFixture _program;
 
         public RuleTests(ProgramFixture program)
         {
             _program = program;
-        }
-
-        private string Ok => "999*" + _program.DeviceId;
-
-        private static string Send(string json)
-        {
-            return ProgramFixture.Send(json);
         }
 
         [Fact]
@@ -56,9 +50,9 @@ namespace JalroLor.Tests
             object[] orders = { Requests.Item("Cay", 30, 30), Requests.Item("Su", 5, 30) };
             var calculation = new[] { new { calculation_name = "Indirim", calculation_amount = -5m } };
 
-            Assert.Equal(Ok, Send(Requests.Ticket("calc-1", 10, orders, 1, "Nakit", calculation)));
+            Assert.Equal(_program.Ok, Send(Requests.Ticket("calc-1", 10, orders, 1, "Nakit", calculation)));
             Assert.StartsWith("999*OPEN_TENDER*30*10*", Send(CheckOpenTender));
-            Assert.Equal(Ok, Send(Requests.Ticket("calc-1", 20, orders)));
+            Assert.Equal(_program.Ok, Send(Requests.Ticket("calc-1", 20, orders)));
         }
 
         /// <summary>
@@ -79,9 +73,9 @@ namespace JalroLor.Tests
         private string PayInTwo(string uid, decimal itemPrice, decimal total)
         {
             object[] orders = { Requests.Item("Kebap", itemPrice, total) };
-            Assert.Equal(Ok, Send(Requests.Ticket(uid, 4, orders)));
+            Assert.Equal(_program.Ok, Send(Requests.Ticket(uid, 4, orders)));
             string openTender = Send(CheckOpenTender);
-            Assert.Equal(Ok, Send(Requests.Ticket(uid, total - 4, orders)));
+            Assert.Equal(_program.Ok, Send(Requests.Ticket(uid, total - 4, orders)));
             return openTender;
         }
 
@@ -183,7 +177,7 @@ namespace JalroLor.Tests
             var ticket = new ST_TICKET();
             Assert.Equal(0u, Json_GMPSmartDLL.FP3_Payment(SmartDllClient.Instance.CurrentInterface.Index, SmartDllClient.Instance.CurrentInterface.ActiveTransactionHandle.Index, ref payment, ref ticket, 1000));
 
-            Assert.Equal(Ok, Send(request));
+            Assert.Equal(_program.Ok, Send(request));
             Assert.Null(SessionContext.Instance.PendingFinalizationTicketUid);
             Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
         }
