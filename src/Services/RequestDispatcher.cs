@@ -212,6 +212,8 @@ namespace JalroLor.Services
             // 2. Prepare & Send Items
             if (!_paymentService.PrepareTransactionItems(root))
             {
+                _context.ResetTransactionState();
+                _paymentService.CancelTransaction();
                 string currentDeviceId = _context.DeviceId ?? "UNKNOWN";
                 SendResponse(handler, $"666*KDV Tanimsiz Urun Mevcut!*{currentDeviceId}");
                 return;
@@ -230,6 +232,8 @@ namespace JalroLor.Services
                     return;
                 }
 
+                _context.ResetTransactionState();
+                _paymentService.CancelTransaction();
                 SendResponse(handler, $"666*Cihaz Hatasi: {msg}");
                 return;
             }

@@ -62,17 +62,16 @@ namespace JalroLor.Tests
         [Fact]
         public void RoundingLineOnlyWithinSixKurus()
         {
-            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-1", 10.03m, 10m));
-            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-2", 9.97m, 10m));
-            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-3", 10m, 11m));
+            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-1", new[] { Requests.Item("Kebap", 10.03m, 10m) }, 10m));
+            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-2", new[] { Requests.Item("Kebap", 9.97m, 10m) }, 10m));
+            Assert.StartsWith("999*OPEN_TENDER*10*4*", PayInTwo("round-3", new[] { Requests.Item("Kebap", 10m, 11m) }, 11m));
         }
 
         /// <summary>
         /// Pays 4 first, reads the open ticket, then pays the rest.
         /// </summary>
-        private string PayInTwo(string uid, decimal itemPrice, decimal total)
+        private string PayInTwo(string uid, object[] orders, decimal total)
         {
-            object[] orders = { Requests.Item("Kebap", itemPrice, total) };
             Assert.Equal(_program.Ok, Send(Requests.Ticket(uid, 4, orders)));
             string openTender = Send(CheckOpenTender);
             Assert.Equal(_program.Ok, Send(Requests.Ticket(uid, total - 4, orders)));
@@ -82,26 +81,11 @@ namespace JalroLor.Tests
         [Fact]
         public void UnknownDepartmentAndVatTextAreRefused()
         {
-            try
-            {
-                Assert.Equal("666*KDV Tanimsiz Urun Mevcut!*" + _program.DeviceId, Send(Requests.Ticket("kdv-1", 10, new[] { Requests.Item("Cay", 10, 10, "KDV %10") })));
-                Cleanup();
-                Assert.StartsWith("666*Cihaz Hatasi: ", Send(Requests.Ticket("kdv-2", 10, new[] { Requests.Item("Cay", 10, 10, "40-KDV %10") })));
-            }
-            finally
-            {
-                Cleanup();
-            }
-        }
-
-        /// <summary>
-        /// A refused ticket keeps its payment state in the session; the POS's next step is a
-        /// cancel of the empty transaction.
-        /// </summary>
-        private static void Cleanup()
-        {
-            SessionContext.Instance.ResetTransactionState();
-            Assert.Equal("999*Islem Iptal Edildi", Send(Requests.Command("Cancel")));
+            object[] corrected = { Requests.Item("Kofte", 80, 95), Requests.Item("Kola", 15, 95, "2-KDV %20") };
+            Assert.Equal("666*KDV Tanimsiz Urun Mevcut!*" + _program.DeviceId, Send(Requests.Ticket("kdv-1", 95, new[] { corrected[0], Requests.Item("Kola", 15, 95, "KDV %20") })));
+            Assert.StartsWith("999*OPEN_TENDER*95*4*", PayInTwo("kdv-1", corrected, 95));
+            Assert.StartsWith("666*Cihaz Hatasi: ", Send(Requests.Ticket("kdv-2", 95, new[] { corrected[0], Requests.Item("Kola", 15, 95, "40-KDV %20") })));
+            Assert.StartsWith("999*OPEN_TENDER*95*4*", PayInTwo("kdv-2", corrected, 95));
         }
 
         [Fact]
