@@ -58,7 +58,7 @@ namespace JalroLor
             // tarih ve zaman bilgisini çektim
             System.DateTime dtime = System.DateTime.Now;
             // tarih ve zaman bilgisini parçaları
-            System.String tarih = dtime.ToString("yyyy-MM-dd hh:mm:ss");
+            System.String tarih = dtime.ToString("yyyy-MM-dd HH:mm:ss");
             file.WriteLine("Status Update: " + tarih + " / " + GMP_Tools.SetEncoding(errorMessage));
             file.Close();
 

@@ -23,6 +23,7 @@ namespace JalroLor
             // empty array.
             string appGuid = ((GuidAttribute)System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)).Value;
             Mutex mutex = null;
+            bool ownsMutex = false;
 
             // The Global\ prefix makes the mutex visible across all sessions on the machine, not
             // just the current one.
@@ -32,7 +33,8 @@ namespace JalroLor
                 {
                     // A zero timeout returns at once; false means another process already owns the
                     // mutex.
-                    if (!mutex.WaitOne(0, false))
+                    ownsMutex = mutex.WaitOne(0, false);
+                    if (!ownsMutex)
                     {
                         MessageBox.Show("Another instance of the application is already running.",
                             "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -48,7 +50,8 @@ namespace JalroLor
                 {
                     if (mutex != null)
                     {
-                        mutex.ReleaseMutex();
+                        // Only a mutex this process acquired can be released.
+                        if (ownsMutex) mutex.ReleaseMutex();
                         mutex.Dispose();
                     }
 

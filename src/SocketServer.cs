@@ -27,13 +27,13 @@ namespace JalroLor
             listener.Bind(ipEndPoint);
             listener.Listen(10);
 
-            // Cancellation is checked only between accepts; Accept blocks, so Stop takes effect
-            // after the next connection arrives.
+            // Cancellation is checked only between accepts; an accept is not cancelled, so Stop
+            // takes effect after the next connection arrives.
             while (!_cts.Token.IsCancellationRequested)
             {
                 try
                 {
-                    var handler = listener.Accept();
+                    var handler = await listener.AcceptAsync();
                     // Each client runs unawaited so the loop can accept the next one; failures are
                     // logged inside ProcessClientAsync.
                     _ = ProcessClientAsync(handler, _cts.Token);
@@ -48,6 +48,8 @@ namespace JalroLor
                         new Dictionary<string, object> { { "exception", ex.ToString() } });
                 }
             }
+
+            listener.Close();
         }
 
         /// <summary>
@@ -74,14 +76,23 @@ namespace JalroLor
             }
             finally
             {
-                handler.Shutdown(SocketShutdown.Both);
-                handler.Close();
+                try
+                {
+                    handler.Shutdown(SocketShutdown.Both);
+                }
+                finally
+                {
+                    handler.Close();
+                }
             }
         }
 
         private async Task<string> ReceiveDataAsync(Socket handler, CancellationToken cancellationToken)
         {
             StringBuilder data = new StringBuilder();
+            // One decoder for the whole message keeps a multi-byte UTF-8 character that is split
+            // across chunks whole.
+            Decoder decoder = Encoding.UTF8.GetDecoder();
 
             // Reads until the peer closes (0 bytes) or a chunk ends with "^"; a caret arriving
             // mid-chunk does not stop the read.
@@ -96,9 +107,8 @@ namespace JalroLor
                 if (bytesReceived == 0)
                     break;
 
-                // Each 1024-byte chunk is decoded on its own, so a multi-byte UTF-8 character
-                // split across chunks is decoded incorrectly.
-                string x = Encoding.UTF8.GetString(buffer, 0, bytesReceived);
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesReceived)];
+                string x = new string(chars, 0, decoder.GetChars(buffer, 0, bytesReceived, chars, 0));
                 Logging.CloudLogging.SendLogAsync("INFO", "Bytes received and converted to string",
                         new Dictionary<string, object> { { "bytes_received", bytesReceived }, { "converted_string", x } });
 

@@ -15,8 +15,9 @@ namespace JalroLor.Logging
         // OpenObserve Configuration
         private static readonly string _baseUrl = "https://logs.example";
         private static readonly string _organization = "garverix";
-        private static readonly string _username = "logger@logs.example";
-        private static readonly string _password = "<password>";
+        // The log service account is read from the environment, never kept in the program.
+        private static readonly string _username = Environment.GetEnvironmentVariable("JALROLOR_LOG_USERNAME");
+        private static readonly string _password = Environment.GetEnvironmentVariable("JALROLOR_LOG_PASSWORD");
         private static readonly string _stream = "jalrolor";
 
         private static readonly HttpClient _httpClient = new HttpClient();
@@ -26,15 +27,18 @@ namespace JalroLor.Logging
         /// </summary>
         private static readonly string _authToken = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_username}:{_password}"));
 
+        // Set once on the shared client, before any call can use it.
+        static CloudLogging()
+        {
+            _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", _authToken);
+        }
+
         /// <summary>
         /// Callers do not await this, so every failure must be caught here; a null property set
         /// becomes an empty one.
         /// </summary>
         public static async Task SendLogAsync(string level, string message, Dictionary<string, object> properties = null)
         {
-            // Set on the shared client each call; concurrent calls all write the same value.
-            _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", _authToken);
-
             if( properties == null) properties = new Dictionary<string, object>();
 
             var logEntry = new SybenoLogEntry

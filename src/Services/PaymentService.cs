@@ -151,7 +151,7 @@ namespace JalroLor.Services
                                 item_tax = "1-KDV %0"
                             };
 
-                            AddSaleItem(ItemTotal);
+                            if (!AddSaleItem(ItemTotal)) return false;
 
                             _logger.Info($"Added {diff} ₺ rounding item to match SambaPOS.");
                         }
@@ -302,6 +302,9 @@ namespace JalroLor.Services
                     var matchedDepartmentIndex = _context.Departments
                         .FirstOrDefault(x => _context.TaxRates[x.u8TaxIndex].taxRate == kdvRate);
 
+                    if (matchedDepartmentIndex.szDeptName == null)
+                        throw new Exception("Matching tax rate not found");
+
                     deptIndex = _context.Departments.ToList().IndexOf(matchedDepartmentIndex);
                 }
                 else
@@ -339,6 +342,7 @@ namespace JalroLor.Services
 
                 CloudLogging.SendLogAsync(severity, message, data);
                 _logger.Error($"Geçersiz KDV formatı: {_context.ServiceFeeKDVRate}", ex);
+                throw;
             }
 
         }
@@ -376,11 +380,11 @@ namespace JalroLor.Services
             if (finalTicket == null)
             {
                 errMessage = "Cihazdan adisyon bilgisi okunamadi!";
-                return true;
+                return false;
             }
             if (finalTicket.stPayment != null)
             {
-                foreach (ST_PAYMENT pt in finalTicket.stPayment)
+                foreach (ST_PAYMENT pt in finalTicket.stPayment.Reverse())
                 {
                     if (pt != null && pt.payAmount == targetAmount && string.IsNullOrEmpty(pt.stBankPayment.stPaymentErrMessage.ErrorMsg))
                     {
@@ -522,6 +526,8 @@ namespace JalroLor.Services
                 {
                     if (VerifyPaymentSuccess(payAmount, out string errMsg))
                     {
+                        _context.CurrentPaymentStatus.UpdatePaidAmount(amountDecimal);
+                        paySuccess = true;
                         break;
                     }
                     return $"666*{(string.IsNullOrEmpty(errMsg) ? "Odeme basarisiz!" : errMsg)}";
@@ -874,7 +880,7 @@ namespace JalroLor.Services
                 }
                 else
                 {
-                    return "666*NO_OPEN_TENDER";
+                    return "666*Kontrol hatasi: Cihaz baglantisi baslatilamadi!";
                 }
             }
             catch (InvalidOperationException ex) when (ex.Message == "ALREADY_DONE")

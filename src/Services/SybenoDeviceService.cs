@@ -183,8 +183,8 @@ namespace JalroLor.Services
             {
                 SmartDllClient.Instance.CurrentInterface.TransactionHandleList.Clear();
                 // The loop bound is the byte length returned by the DLL, not the element count, so
-                // it must not exceed the 20-entry buffer.
-                for (int i = 0; i < lengthInByte; i++)
+                // it is capped at the 20-entry buffer.
+                for (int i = 0; i < Math.Min(lengthInByte, handleList.Length); i++)
                 {
                     SmartDllClient.Instance.AddNewTransactionHandleToCurrentInterface(handleList[i].Handle);
                 }
@@ -414,6 +414,7 @@ namespace JalroLor.Services
                         // Retries exhausted. Fake a general error code.
                         multipleRetCodeArray = new ST_MULTIPLE_RETURN_CODE[1];
                         multipleRetCodeArray[0] = new ST_MULTIPLE_RETURN_CODE { retcode = 61440 };
+                        validReturnCodeSize = 1;
                     }
                 }
                 else
@@ -479,7 +480,7 @@ namespace JalroLor.Services
                 no = new byte[25]
             };
 
-            string dateTimeStr = DateTime.Now.ToString("dd/MM/yyyy/HH/mm/ss");
+            string dateTimeStr = DateTime.Now.ToString("ddMMyyyyHHmmss");
             string ticketNoStr = string.IsNullOrEmpty(ticketNo) ? dateTimeStr.Replace(".", "") : ticketNo;
 
             SmartDllClient.Instance.ConvertAscToBcdArray(ticketNoStr, ref invoiceInfo.no, invoiceInfo.no.Length);

@@ -1,7 +1,9 @@
 using JalroLor.Helpers;
 using JalroLor.Services;
 using Newtonsoft.Json;
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Xunit;
 using static JalroLor.Tests.ProgramFixture;
 using static JalroLor.Tests.Requests;
@@ -88,6 +90,62 @@ namespace JalroLor.Tests
             Assert.StartsWith("999*OPEN_TENDER*95*4*", PayInTwo("kdv-2", corrected, 95));
         }
 
+        /// <summary>
+        /// A service fee whose VAT setting names no department is refused like an item.
+        /// </summary>
+        [Fact]
+        public void ServiceFeeNeedsAKnownVatSetting()
+        {
+            SessionContext context = SessionContext.Instance;
+            var calculation = new[] { new { calculation_name = context.ServiceFeeName, calculation_amount = 2m } };
+            string refused = "666*KDV Tanimsiz Urun Mevcut!*" + _program.DeviceId;
+            context.ServiceFeeEnable = true;
+            try
+            {
+                Assert.Equal(_program.Ok, Send(Requests.Ticket("fee-1", 22, new[] { Requests.Item("Cay", 20, 22) }, 1, "Nakit", calculation)));
+
+                context.ServiceFeeKDVRate = "KDV %10";
+                Assert.Equal(refused, Send(Requests.Ticket("fee-2", 22, new[] { Requests.Item("Cay", 20, 22) }, 1, "Nakit", calculation)));
+
+                context.DynamicKDVEnable = true;
+                context.ServiceFeeKDVRate = "%7";
+                Assert.Equal(refused, Send(Requests.Ticket("fee-3", 22, new[] { Requests.Item("Cay", 20, 22, "%10") }, 1, "Nakit", calculation)));
+                Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
+            }
+            finally
+            {
+                context.ServiceFeeEnable = false;
+                context.DynamicKDVEnable = false;
+                context.ServiceFeeKDVRate = "1-KDV %10";
+            }
+        }
+
+        /// <summary>
+        /// A payment answered with an error counts only when the open ticket shows it as its last
+        /// payment; a ticket that cannot be read confirms nothing.
+        /// </summary>
+        [Fact]
+        public void FailedPaymentIsCheckedOnTheTicket()
+        {
+            var device = new MisreportingDevice();
+            var paymentService = new PaymentService(device);
+
+            Assert.Equal(_program.Ok, Send(Requests.Sale("verify-1", 30, 10)));
+            paymentService.UpdatePaymentState(JsonConvert.DeserializeObject<Root>(Requests.Sale("verify-1", 30, 20)));
+            Assert.Equal("", paymentService.ExecutePayment("1", 20, "Nakit", message => false));
+            Assert.True(SessionContext.Instance.CurrentPaymentStatus.IsLastPayment);
+            Assert.Equal(0u, paymentService.FinalizeTransaction());
+            SessionContext.Instance.ResetTransactionState();
+
+            Assert.Equal(_program.Ok, Send(Requests.Sale("verify-2", 30, 10)));
+            device.Pays = false;
+            device.LosesTicket = true;
+            paymentService.UpdatePaymentState(JsonConvert.DeserializeObject<Root>(Requests.Sale("verify-2", 30, 20)));
+            Assert.Equal("666*Cihazdan adisyon bilgisi okunamadi!", paymentService.ExecutePayment("1", 20, "Nakit", message => false));
+            Assert.Equal(10m, SessionContext.Instance.CurrentPaymentStatus.TotalAmountPaid);
+            Assert.Equal(_program.Ok, Send(Requests.Sale("verify-2", 30, 20)));
+        }
+
         [Fact]
         public void ValidateLaunchTicketRules_Branches()
         {
@@ -164,6 +222,35 @@ namespace JalroLor.Tests
             Assert.Equal(_program.Ok, Send(request));
             Assert.Null(SessionContext.Instance.PendingFinalizationTicketUid);
             Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
+        }
+
+        /// <summary>
+        /// The program's device service, except that every payment is answered with a failure
+        /// code, whether it was made on the device or not, and the open ticket can become unreadable.
+        /// </summary>
+        private class MisreportingDevice : IDeviceService
+        {
+            private readonly SybenoDeviceService _device = new SybenoDeviceService();
+
+            public bool Pays = true;
+            public bool LosesTicket;
+
+            public Task<string> PairAsync(Action<string> displayPairInfo) => _device.PairAsync(displayPairInfo);
+            public bool InitializeTransaction() => _device.InitializeTransaction();
+            public BatchResult ProcessBatch(bool isSale, bool isInvoice, string taxId = "", string ticketNo = "") => _device.ProcessBatch(isSale, isInvoice, taxId, ticketNo);
+            public bool VoidCurrentTransaction() => _device.VoidCurrentTransaction();
+            public bool CloseTransaction() => _device.CloseTransaction();
+            public ST_TICKET RecoverTransaction() => LosesTicket ? null : _device.RecoverTransaction();
+            public bool VoidPayment(int paymentIndex) => _device.VoidPayment(paymentIndex);
+            public uint ExecuteSingleClose() => _device.ExecuteSingleClose();
+
+            public BatchResult ExecuteSinglePayment(ST_PAYMENT_REQUEST paymentRequest)
+            {
+                BatchResult result = Pays ? _device.ExecuteSinglePayment(paymentRequest) : new BatchResult();
+                result.Success = false;
+                result.ReturnCode = 2317;
+                return result;
+            }
         }
     }
 }
