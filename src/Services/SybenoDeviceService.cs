@@ -481,7 +481,7 @@ namespace JalroLor.Services
             };
 
             string dateTimeStr = DateTime.Now.ToString("ddMMyyyyHHmmss");
-            string ticketNoStr = string.IsNullOrEmpty(ticketNo) ? dateTimeStr.Replace(".", "") : ticketNo;
+            string ticketNoStr = string.IsNullOrEmpty(ticketNo) ? dateTimeStr : ticketNo;
 
             SmartDllClient.Instance.ConvertAscToBcdArray(ticketNoStr, ref invoiceInfo.no, invoiceInfo.no.Length);
 
