@@ -24,8 +24,16 @@ namespace JalroLor
                                               ProtocolType.Tcp);
             listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
-            listener.Bind(ipEndPoint);
-            listener.Listen(10);
+            try
+            {
+                listener.Bind(ipEndPoint);
+                listener.Listen(10);
+            }
+            catch
+            {
+                listener.Close();
+                throw;
+            }
 
             // Cancellation is checked only between accepts; an accept is not cancelled, so Stop
             // takes effect after the next connection arrives.
