@@ -13,7 +13,7 @@ namespace JalroLor
         public decimal DiscountAmount { get; }
         public string PaymentType { get; }
         public bool IsDiscount => DiscountAmount > 0;
-        public bool IsFirsPayment { get; set; }
+        public bool IsFirstPayment { get; set; }
         public bool IsLastPayment => TotalAmountPaid >= TicketAmount;
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace JalroLor
                 TotalAmountPaid += (decimal)ticket.TotalReceiptPayment / 100m;
             }
             _lastPaidAmount = paidAmount;
-            IsFirsPayment = ticket == null;
+            IsFirstPayment = ticket == null;
         }
 
         public void UpdatePaidAmount(decimal paidAmount)

@@ -90,7 +90,7 @@ namespace JalroLor.Services
 
         public bool PrepareTransactionItems(Root root)
         {
-            if (!_context.CurrentPaymentStatus.IsFirsPayment)
+            if (!_context.CurrentPaymentStatus.IsFirstPayment)
             {
                 _logger.Info("Parçalı ödeme! Ürün gönderme aşaması atlanıyor!");
                 return true;
@@ -108,7 +108,7 @@ namespace JalroLor.Services
 
                 // --- ADIM 1: HEDEF TOPLAMI HESAPLA ---
                
-                if (_context.CurrentPaymentStatus.IsFirsPayment)
+                if (_context.CurrentPaymentStatus.IsFirstPayment)
                 {
                     decimal samba_itemAmount = 0;
 

@@ -207,7 +207,7 @@ namespace JalroLor.Services
             // 1. Update State
             _paymentService.UpdatePaymentState(root);
             var status = _context.CurrentPaymentStatus;
-            _logger.Info($"Payment Status: Paid={status.TotalAmountPaid}/{status.TicketAmount} | IsFirst={status.IsFirsPayment} | IsLast={status.IsLastPayment}");
+            _logger.Info($"Payment Status: Paid={status.TotalAmountPaid}/{status.TicketAmount} | IsFirst={status.IsFirstPayment} | IsLast={status.IsLastPayment}");
 
             // 2. Prepare & Send Items
             if (!_paymentService.PrepareTransactionItems(root))
@@ -296,7 +296,7 @@ namespace JalroLor.Services
                 }
                 else
                 {
-                    status.IsFirsPayment = false;
+                    status.IsFirstPayment = false;
                 }
             }
         }

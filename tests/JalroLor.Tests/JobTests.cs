@@ -82,7 +82,7 @@ namespace JalroLor.Tests
             PaymentStatus status = SessionContext.Instance.CurrentPaymentStatus;
             Assert.Equal(40m, status.TicketAmount);
             Assert.Equal(15m, status.TotalAmountPaid);
-            Assert.False(status.IsFirsPayment);
+            Assert.False(status.IsFirstPayment);
             Assert.Equal(_program.Ok, Send(Requests.Sale("rec-1", 40, 25)));
             Assert.Equal("666*NO_OPEN_TENDER", Send(CheckOpenTender));
         }

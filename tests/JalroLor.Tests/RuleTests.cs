@@ -28,7 +28,7 @@ namespace JalroLor.Tests
         public void PaymentStatus_CountsPartialPaymentsAndRollsBackOnce()
         {
             var status = new PaymentStatus(35, 30, 10, 5, "1", null);
-            Assert.True(status.IsFirsPayment);
+            Assert.True(status.IsFirstPayment);
             Assert.True(status.IsDiscount);
             Assert.False(status.IsLastPayment);
 
@@ -42,7 +42,7 @@ namespace JalroLor.Tests
 
             var recovered = new PaymentStatus(30, 30, 0, 0, "1", new ST_TICKET { TotalReceiptPayment = 1250 });
             Assert.Equal(12.5m, recovered.TotalAmountPaid);
-            Assert.False(recovered.IsFirsPayment);
+            Assert.False(recovered.IsFirstPayment);
             Assert.False(recovered.IsDiscount);
         }
 
