@@ -13,9 +13,9 @@ namespace JalroLor
 
             // The bitmap is looked up by name in GmpSampleSim.Resource1, so an unknown name leaves
             // an empty picture box.
-            var bb = new System.Resources.ResourceManager("GmpSampleSim.Resource1", System.Reflection.Assembly.GetExecutingAssembly());
-            m_pbControl.Image = (Bitmap)bb.GetObject(Resourcename);
-            bb.ReleaseAllResources();
+            var resourceManager = new System.Resources.ResourceManager("GmpSampleSim.Resource1", System.Reflection.Assembly.GetExecutingAssembly());
+            m_pbControl.Image = (Bitmap)resourceManager.GetObject(Resourcename);
+            resourceManager.ReleaseAllResources();
 
         }
     }

@@ -58,7 +58,7 @@ namespace JalroLor
 
             bufferLen = GMPSmartDLL.prepare_OptionFlags(buffer, buffer.Length, flag, 0);
 
-            AddIntoCommandBatch("prepare_SetInvoice", 0xFF8A89, buffer, bufferLen);
+            AddIntoCommandBatch("prepare_OptionFlags", 0xFF8A89, buffer, bufferLen);
         }
 
         /*

@@ -29,17 +29,17 @@ namespace JalroLor.Services
             string fullMessage = ex == null ? message : $"{message} | Error: {ex.Message}";
             Notify(fullMessage);
 
-            System.Collections.Generic.Dictionary<string, object> say = new System.Collections.Generic.Dictionary<string, object>();
+            System.Collections.Generic.Dictionary<string, object> data = new System.Collections.Generic.Dictionary<string, object>();
             if (ex != null)
             {
-                say.Add("ex_message", ex.Message);
-                say.Add("inner_ex_message", ex.InnerException?.Message ?? string.Empty);
-                say.Add("stack_trace", ex.StackTrace);
+                data.Add("ex_message", ex.Message);
+                data.Add("inner_ex_message", ex.InnerException?.Message ?? string.Empty);
+                data.Add("stack_trace", ex.StackTrace);
             }
 
             // The cloud log receives the plain message; exception details go in the separate
             // fields, not in the text.
-            JalroLor.Logging.CloudLogging.SendLogAsync("ERROR", message, say);
+            JalroLor.Logging.CloudLogging.SendLogAsync("ERROR", message, data);
         }
 
         private void Notify(string message)

@@ -143,7 +143,7 @@ namespace JalroLor.Services
                         {
                             decimal diff = Math.Abs(roundingDiff);
 
-                            var ItemTotal = new Order()
+                            var roundingItem = new Order()
                             {
                                 item_name = "Yuvarlama Farki",
                                 item_price = diff,
@@ -151,7 +151,7 @@ namespace JalroLor.Services
                                 item_tax = "1-KDV %0"
                             };
 
-                            if (!AddSaleItem(ItemTotal)) return false;
+                            if (!AddSaleItem(roundingItem)) return false;
 
                             _logger.Info($"Added {diff} ₺ rounding item to match SambaPOS.");
                         }
@@ -299,13 +299,13 @@ namespace JalroLor.Services
                     kdvRate = Convert.ToInt32(_context.ServiceFeeKDVRate.Split('%')[1]);
                     if (kdvRate != 0) kdvRate *= 100;
 
-                    var matchedDepartmentIndex = _context.Departments
+                    var matchingDepartment = _context.Departments
                         .FirstOrDefault(x => _context.TaxRates[x.u8TaxIndex].taxRate == kdvRate);
 
-                    if (matchedDepartmentIndex.szDeptName == null)
+                    if (matchingDepartment.szDeptName == null)
                         throw new Exception("Matching tax rate not found");
 
-                    deptIndex = _context.Departments.ToList().IndexOf(matchedDepartmentIndex);
+                    deptIndex = _context.Departments.ToList().IndexOf(matchingDepartment);
                 }
                 else
                 {
@@ -418,12 +418,12 @@ namespace JalroLor.Services
                     ST_PAYMENT_APPLICATION_INFO[] AppInfo = new ST_PAYMENT_APPLICATION_INFO[24];
                     for (int i = 0; i < AppInfo.Length; i++) AppInfo[i] = new ST_PAYMENT_APPLICATION_INFO();
 
-                    uint retx18 = Json_GMPSmartDLL.FP3_GetVasApplicationInfo(SmartDllClient.Instance.CurrentInterface.Index, ref numberOfApps, ref numberOfApps_ret, ref AppInfo, 8);
+                    uint vasInfoRetCode = Json_GMPSmartDLL.FP3_GetVasApplicationInfo(SmartDllClient.Instance.CurrentInterface.Index, ref numberOfApps, ref numberOfApps_ret, ref AppInfo, 8);
 
-                    if (retx18 != 0)
+                    if (vasInfoRetCode != 0)
                     {
-                        _logger.Error($"FP3_GetVasApplicationInfo error: {retx18}");
-                        return $"666*Yemek Ceki uygulamalari okunamadi! OKC Hata Kodu: {retx18}";
+                        _logger.Error($"FP3_GetVasApplicationInfo error: {vasInfoRetCode}");
+                        return $"666*Yemek Ceki uygulamalari okunamadi! OKC Hata Kodu: {vasInfoRetCode}";
                     }
                     if (numberOfApps_ret == 0)
                     {
@@ -869,9 +869,9 @@ namespace JalroLor.Services
         {
             try
             {
-                bool isOpenTransaction = _deviceService.InitializeTransaction();
+                bool transactionStarted = _deviceService.InitializeTransaction();
 
-                if (isOpenTransaction)
+                if (transactionStarted)
                 {
                     // Transaction başarıyla açılmış demek cihazda açık oturum yoktu, hemen kapatalım.
                     _deviceService.CloseTransaction();

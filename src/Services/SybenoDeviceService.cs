@@ -71,14 +71,14 @@ namespace JalroLor.Services
                     _logger.Error("Cihaz eşleşme sırasında beklenmeyen hata oluştu!\r\n" + ex.Message);
                     string err = "ERROR";
                     string msg = "Error occured during Pairing";
-                    Dictionary<string, object> say = new Dictionary<string, object>()
+                    Dictionary<string, object> data = new Dictionary<string, object>()
                         {
                             { "ex_message", ex.Message },
                             { "inner_ex_message",  ex.InnerException?.Message ?? string.Empty},
                             { "stack_trace",  ex.StackTrace }
                         };
 
-                    Logging.CloudLogging.SendLogAsync(err, msg, say);
+                    Logging.CloudLogging.SendLogAsync(err, msg, data);
                     // An empty string signals pairing failure to the caller instead of throwing.
                     return string.Empty;
                 }
@@ -352,7 +352,7 @@ namespace JalroLor.Services
 
                 // Prepare Commands
                 byte[] commands = new byte[16384];
-                byte[] commands1 = new byte[16384];
+                byte[] recordValue = new byte[16384];
                 ushort dataLength = (ushort)PrepareFunctions.GetBatchCommand(commands);
                 // An empty command buffer counts as success with nothing sent.
                 if (dataLength == 0)
@@ -376,7 +376,7 @@ namespace JalroLor.Services
                     totalReadLength += GMPSmartDLL.gmpReadTLVtag(ref dummyResult, commands, totalReadLength);
                     totalReadLength += GMPSmartDLL.gmpReadTLVlen_HL(ref tagLen, commands, totalReadLength);
 
-                    Buffer.BlockCopy(commands, totalReadLength, commands1, 0, tagLen);
+                    Buffer.BlockCopy(commands, totalReadLength, recordValue, 0, tagLen);
 
                     totalReadLength += tagLen;
 
@@ -385,7 +385,7 @@ namespace JalroLor.Services
                         ref activeTransactionHandle,
                         ref multipleRetCodeArray,
                         ref validReturnCodeSize,
-                        commands1,
+                        recordValue,
                         tagLen,
                         ref ticketInfo,
                         CommunicationFailRetryCount * 10000
@@ -502,8 +502,8 @@ namespace JalroLor.Services
             // year-month-day.
             Array.Reverse(invoiceInfo.date);
 
-            ST_TICKET tick = new ST_TICKET();
-            originalResult = SmartDllClient.Instance.SetInvoice(ref invoiceInfo, ref tick);
+            ST_TICKET ticket = new ST_TICKET();
+            originalResult = SmartDllClient.Instance.SetInvoice(ref invoiceInfo, ref ticket);
             if (originalResult != 0)
             {
                 _logger.Error($"FP3_SetInvoice Failed! Sequence Error Code: {originalResult}");
