@@ -18,8 +18,7 @@ namespace JalroLor
             //Hata Mesajını alıyorum
             GMPSmartDLL.GetErrorMessage(errorCode, errorMessage);
 
-            System.String meskodu = "";
-            meskodu = GMP_Tools.SetEncoding(errorMessage);
+            System.String meskodu = GMP_Tools.SetEncoding(errorMessage);
             // The fixed 256-byte buffer leaves NUL padding, which must be stripped or the exact
             // comparison with "TRAN_RESULT_OK [0]" never matches.
             meskodu = meskodu.Replace("\0", String.Empty);

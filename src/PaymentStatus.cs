@@ -27,7 +27,7 @@ namespace JalroLor
             TotalAmountPaid = paidAmount;
             if (ticket != null)
             {
-                TotalAmountPaid += (decimal)ticket.TotalReceiptPayment / 100m;
+                TotalAmountPaid += ticket.TotalReceiptPayment / 100m;
             }
             _lastPaidAmount = paidAmount;
             IsFirstPayment = ticket == null;

@@ -172,9 +172,7 @@ namespace JalroLor
                 messages[i] = new ST_USER_MESSAGE();
             }
 
-            var noteCount = 0;
-
-            noteCount = SessionContext.Instance.CustomTicketNotes.Count;
+            var noteCount = SessionContext.Instance.CustomTicketNotes.Count;
 
             // With SiraNoEnable, note 0 is the buyer note and must exist. It gets its own flags
             // while the other notes keep their index, so noteCount still includes it.
@@ -307,20 +305,9 @@ namespace JalroLor
                 byte[] buffer = pendingBatchCommands[i];
                 var bufferLen = buffer.Length;
 
-                string commandTypeHexString = "";
-                for (int j = 0; j < 4; j++)
-                {
-                    commandTypeHexString += buffer[j].ToString("X2"); //HEX value as uppercase
-                }
-
                 if (i == 0)
                 {
                     commandType = BitConverter.ToUInt32(buffer, 0);
-                    commandTypeHexString = "";
-                    for (int j = 0; j < 4; j++)
-                    {
-                        commandTypeHexString += buffer[j].ToString("X2"); //HEX value as uppercase
-                    }
                 }
 
                 if (allBufferLen == 0 && commandType == 0)

@@ -46,7 +46,7 @@ namespace JalroLor.Helpers
         private SessionContext()
         {
             LaunchTicketVASCodes = new Dictionary<string, int>();
-            CustomTicketNotes = new List<string> { $"Entegrator: GarveRix" };
+            CustomTicketNotes = new List<string> { "Entegrator: GarveRix" };
             PendingBatchCommands = new List<byte[]>();
             
             TaxRates = new ST_TAX_RATE[8];
@@ -64,7 +64,7 @@ namespace JalroLor.Helpers
             CurrentPaymentStatus = null;
             IsInvoice = false;
             PendingBatchCommands.Clear();
-            CustomTicketNotes = new List<string> { $"Entegrator: GarveRix" };
+            CustomTicketNotes = new List<string> { "Entegrator: GarveRix" };
             PendingFinalizationTicketUid = null;
         }
     }

@@ -243,14 +243,14 @@ namespace JalroLor.Services
                     type = (byte)ItemTypes.ItemSale,
                     deptIndex = (byte)deptIndex,
                     amount = (uint)(order.item_price * 100m),
-                    currency = 949,
+                    currency = (ushort)ECurrency.CURRENCY_TL,
                     count = (uint)Math.Round(order.item_quantity * 1000m, 2, MidpointRounding.AwayFromZero),
                     name = order.item_name,
                     barcode = ""
                 };
 
                 PrepareFunctions.PrepareItemSale(stItem);
-                CloudLogging.SendLogAsync("INFO", $"stItem created", new Dictionary<string, object> { { "st_item", JsonConvert.SerializeObject(stItem) } });
+                CloudLogging.SendLogAsync("INFO", "stItem created", new Dictionary<string, object> { { "st_item", JsonConvert.SerializeObject(stItem) } });
 
                 _logger.Info($"Ürün eklendi: {stItem.name} | Fiyat: {order.item_price}");
                 return true;
@@ -318,7 +318,7 @@ namespace JalroLor.Services
                     type = (byte)ItemTypes.ItemSale,
                     deptIndex = (byte)deptIndex,
                     amount = Convert.ToUInt32(totalServiceFee * 100),
-                    currency = 949,
+                    currency = (ushort)ECurrency.CURRENCY_TL,
                     count = 1 * 1000,
                     name = _context.ServiceFeeName,
                     barcode = ""
@@ -326,7 +326,7 @@ namespace JalroLor.Services
 
                 PrepareFunctions.PrepareItemSale(serviceFees);
 
-                CloudLogging.SendLogAsync("INFO", $"stItem created", new Dictionary<string, object> { { "st_item", JsonConvert.SerializeObject(serviceFees) } });
+                CloudLogging.SendLogAsync("INFO", "stItem created", new Dictionary<string, object> { { "st_item", JsonConvert.SerializeObject(serviceFees) } });
                 _logger.Info($"Servis Ücreti Eklendi: {serviceFees.name} | Fiyat: {totalServiceFee}");
             }
             catch (Exception ex)
@@ -400,12 +400,11 @@ namespace JalroLor.Services
         public string ExecutePayment(string paymentType, decimal amountDecimal, string paymentDesc, Func<string, bool> promptRetry)
         {
             uint payAmount = Convert.ToUInt32(amountDecimal * 100);
-            ushort amountCurrencyCode = 949;
             bool paySuccess = false;
             BatchResult result = null;
             int paperRetryCount = 0;
 
-            var payment = new ST_PAYMENT_REQUEST { subtypeOfPayment = (uint)PaymentSubtype.PartialPayment, payAmount = payAmount, payAmountCurrencyCode = amountCurrencyCode };
+            var payment = new ST_PAYMENT_REQUEST { subtypeOfPayment = (uint)PaymentSubtype.PartialPayment, payAmount = payAmount, payAmountCurrencyCode = (ushort)ECurrency.CURRENCY_TL };
 
             switch (paymentType)
             {
@@ -708,7 +707,7 @@ namespace JalroLor.Services
                     return result;
                 }
 
-                decimal openTotal = (decimal)recoveredTicket.TotalReceiptAmount / 100m;
+                decimal openTotal = recoveredTicket.TotalReceiptAmount / 100m;
                 string message = $"Cihazda tamamlanmamış bir işlem bulundu.\nTutarı: {openTotal:C2}\n\nİptal etmek istiyor musunuz?";
 
                 if (confirmCancel(message))
@@ -744,7 +743,7 @@ namespace JalroLor.Services
                     {
                         _context.IncompleteTicket = recoveredTicket;
 
-                        decimal openDiscount = (decimal)recoveredTicket.TotalReceiptDiscount / 100m;
+                        decimal openDiscount = recoveredTicket.TotalReceiptDiscount / 100m;
                         _context.CurrentPaymentStatus = new PaymentStatus(
                             openTotal + openDiscount, openTotal, 0m, openDiscount, "1", recoveredTicket);
 
@@ -893,8 +892,8 @@ namespace JalroLor.Services
                     return "999*OPEN_TENDER*0*0*[]";
                 }
 
-                decimal totalAmount = (decimal)ticket.TotalReceiptAmount / 100m;
-                decimal paidAmount = (decimal)ticket.TotalReceiptPayment / 100m;
+                decimal totalAmount = ticket.TotalReceiptAmount / 100m;
+                decimal paidAmount = ticket.TotalReceiptPayment / 100m;
 
                 var pmtList = new List<PaymentInfoResponse>();
                 if (ticket.stPayment != null)
@@ -906,7 +905,7 @@ namespace JalroLor.Services
                             pmtList.Add(new PaymentInfoResponse
                             {
                                 payment_name = p.paymentName ?? "Bilinmeyen",
-                                amount = (decimal)p.payAmount / 100m,
+                                amount = p.payAmount / 100m,
                                 payment_type = p.typeOfPayment
                             });
                         }

@@ -242,11 +242,9 @@ namespace JalroLor.Services
             string payType = root.payment.payment_type.ToString();
             decimal amount = root.payment.payment_amount;
 
-            string result = string.Empty;
-
             // The callback lets the payment step ask the operator a yes/no question; with no
             // subscriber the answer is always no.
-            result = _paymentService.ExecutePayment(payType, amount, root.payment.payment_desc, (message) =>
+            string result = _paymentService.ExecutePayment(payType, amount, root.payment.payment_desc, (message) =>
             {
                 if (UserPromptRequired != null)
                     return UserPromptRequired(message);

@@ -468,7 +468,7 @@ namespace JalroLor.Services
             originalResult = SmartDllClient.Instance.OptionFlags(GetDefaultFlags(), ref flags);
             // Only code 2317 from the option-flag step aborts the invoice; any other non-zero code
             // is ignored.
-            if (originalResult == 2317 && originalResult != 0)
+            if (originalResult == 2317)
             {
                 return originalResult;
             }
