@@ -169,9 +169,9 @@ namespace JalroLor.Services
 
                 return true;
             }
-            catch (InvalidOperationException invIdOP)
+            catch (InvalidOperationException ex)
             {
-                _logger.Error("Ürünleri zaten gönderildi", invIdOP);
+                _logger.Error("Ürünleri zaten gönderildi", ex);
                 return true;
             }
             catch (Exception ex)

@@ -55,13 +55,13 @@ namespace JalroLor.Services
                     // Pairing sırasında "manuel giriş devre dışı" ayarını cihaza gönder.
                     if (SessionContext.Instance.DisableManuelEntry)
                     {
-                        byte[] bd = BitConverter.GetBytes(4);
-                        GMPSmartDLL.FP3_SetTlvData(SmartDllClient.Instance.CurrentInterface.Index, 14675560, bd, 4);
+                        byte[] tlvValue = BitConverter.GetBytes(4);
+                        GMPSmartDLL.FP3_SetTlvData(SmartDllClient.Instance.CurrentInterface.Index, 14675560, tlvValue, 4);
                     }
                     else
                     {
-                        byte[] bd = BitConverter.GetBytes(0);
-                        GMPSmartDLL.FP3_SetTlvData(SmartDllClient.Instance.CurrentInterface.Index, 14675560, bd, 4);
+                        byte[] tlvValue = BitConverter.GetBytes(0);
+                        GMPSmartDLL.FP3_SetTlvData(SmartDllClient.Instance.CurrentInterface.Index, 14675560, tlvValue, 4);
                     }
 
                     return deviceId;
@@ -464,7 +464,7 @@ namespace JalroLor.Services
             uint originalResult = 0;
             ulong flags = 0;
 
-            // 2. Option Flags
+            // Option Flags
             originalResult = SmartDllClient.Instance.OptionFlags(GetDefaultFlags(), ref flags);
             // Only code 2317 from the option-flag step aborts the invoice; any other non-zero code
             // is ignored.
@@ -473,7 +473,7 @@ namespace JalroLor.Services
                 return originalResult;
             }
 
-            // 3. Set Invoice
+            // Set Invoice
             ST_INVIOCE_INFO invoiceInfo = new ST_INVIOCE_INFO
             {
                 source = 0,
@@ -510,7 +510,7 @@ namespace JalroLor.Services
                 return originalResult; // Return original error immediately
             }
 
-            // 4. Press Invoice Header
+            // Press Invoice Header
             originalResult = SmartDllClient.Instance.PressTicketHeaderInvoice();
             if (originalResult != 0)
             {
