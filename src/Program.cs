@@ -73,19 +73,19 @@ namespace JalroLor
         /// Logs the exception, then exits. Run returns and the finally block in Main still decides
         /// about restarting.
         /// </summary>
-        private static void Application_ThreadException(object sender, ThreadExceptionEventArgs ex)
+        private static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {
             var resultState = "ERROR";
             var resultMessage = "ApplicationThreadException occured!";
             // Null inner exception and stack trace become empty strings, so no value is null.
             var eventParameters = new Dictionary<string, object>
                 {
-                    { "ex_message", ex.Exception.Message },
-                    { "inner_ex_message", ex.Exception.InnerException == null ? string.Empty : ex.Exception.InnerException.Message },
-                    { "stack_trace", ex.Exception.StackTrace ?? "" }
+                    { "ex_message", e.Exception.Message },
+                    { "inner_ex_message", e.Exception.InnerException == null ? string.Empty : e.Exception.InnerException.Message },
+                    { "stack_trace", e.Exception.StackTrace ?? "" }
                 };
             CloudLogging.SendLogAsync(resultState, resultMessage, eventParameters);
-            ErrorManager.Instance.HandleError(10000u, LogType.ClientExceptionsOperation, false, ex.Exception.Message);
+            ErrorManager.Instance.HandleError(10000u, LogType.ClientExceptionsOperation, false, e.Exception.Message);
             Application.Exit();
         }
     }

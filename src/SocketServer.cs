@@ -116,19 +116,19 @@ namespace JalroLor
                     break;
 
                 char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesReceived)];
-                string x = new string(chars, 0, decoder.GetChars(buffer, 0, bytesReceived, chars, 0));
+                string chunk = new string(chars, 0, decoder.GetChars(buffer, 0, bytesReceived, chars, 0));
                 Logging.CloudLogging.SendLogAsync("INFO", "Bytes received and converted to string",
-                        new Dictionary<string, object> { { "bytes_received", bytesReceived }, { "converted_string", x } });
+                        new Dictionary<string, object> { { "bytes_received", bytesReceived }, { "converted_string", chunk } });
 
-                if (x.EndsWith("^"))
+                if (chunk.EndsWith("^"))
                 {
                     // Drops only the final caret, e.g. "PAY|100^" becomes "PAY|100".
-                    x = x.Remove(x.Length - 1, 1);
-                    data.Append(x);
+                    chunk = chunk.Remove(chunk.Length - 1, 1);
+                    data.Append(chunk);
                     break;
                 }
 
-                data.Append(x);
+                data.Append(chunk);
             }
 
             return data.ToString();
